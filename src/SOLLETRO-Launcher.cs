@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -103,5 +106,55 @@ namespace Solletro.Checkpoint {
     var directory=options["--directory"]; await client.Install(directory,args[0]=="--verify"); if(args[0]=="--play") Console.WriteLine("PID="+client.Play(directory)); return 0;
    }}catch(Exception e){ Console.Error.WriteLine(e.GetType().Name+": "+e.Message); return 1;}
   }
+ }
+
+ internal sealed class Launcher : IDisposable {
+  internal readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+  internal Action<string,int> Progress = (text,value)=>{};
+  internal readonly CancellationTokenSource Cancel = new CancellationTokenSource();
+  internal Dictionary<string,object> Manifest;
+  private readonly HttpClient http = new HttpClient();
+  private Uri server; private string token, nickname;
+  internal async Task Login(string invite,string nickname){
+   // Requests use absolute addresses, so the window's one client follows a changed RKO_TEST_SERVER.
+   var address=Environment.GetEnvironmentVariable("RKO_TEST_SERVER"); if(String.IsNullOrEmpty(address)) throw new InvalidOperationException("RKO_TEST_SERVER is required");
+   server=new Uri(address.EndsWith("/")?address:address+"/");
+   using(var reply=await Send(HttpMethod.Post,"login",Json.Serialize(new {invite,nickname}))) token=Str(Obj(Json.DeserializeObject(await reply.Content.ReadAsStringAsync())),"token");
+   this.nickname=nickname;
+  }
+  internal async Task GetManifest(string channel){ using(var reply=await Send(HttpMethod.Get,"manifest?channel="+Uri.EscapeDataString(channel),null)) Manifest=Obj(Json.DeserializeObject(await reply.Content.ReadAsStringAsync())); }
+  internal async Task Install(string folder,bool full){
+   Directory.CreateDirectory(folder);
+   var release=Obj(Manifest["release"]); var items=List(Manifest["packs"]).Select(Obj).Concat(new[]{release}).ToList();
+   long total=Math.Max(1,items.Sum(i=>Convert.ToInt64(i["size"]))), done=0;
+   foreach(var item in items){
+    var path=Path.Combine(folder,Str(item,"path")); var size=Convert.ToInt64(item["size"]);
+    // Packs are checked by size unless full; the release is small and differs per channel, so its hash is always compared.
+    if(!File.Exists(path)||new FileInfo(path).Length!=size||((full||item==release)&&Hash(path)!=Str(item,"sha256"))) await Fetch(item,path);
+    done+=size; Progress("Файл "+Str(item,"path"),(int)(done*100/total));
+   }
+   Progress("Файлы игры готовы",100);
+  }
+  private async Task Fetch(Dictionary<string,object> item,string path){
+   Directory.CreateDirectory(Path.GetDirectoryName(path)); var temp=path+".part";
+   using(var reply=await Send(HttpMethod.Get,Str(item,"url"),null)) using(var file=File.Create(temp)) await (await reply.Content.ReadAsStreamAsync()).CopyToAsync(file,81920,Cancel.Token);
+   if(Hash(temp)!=Str(item,"sha256")){ File.Delete(temp); throw new InvalidDataException("Контрольная сумма не совпадает: "+Str(item,"path")); }
+   MoveOver(temp,path);
+  }
+  private async Task<HttpResponseMessage> Send(HttpMethod method,string path,string body){
+   var request=new HttpRequestMessage(method,new Uri(server,path)); if(token!=null) request.Headers.Add("Authorization","Bearer "+token);
+   if(body!=null) request.Content=new StringContent(body,Encoding.UTF8,"application/json");
+   var reply=await http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,Cancel.Token);
+   if(!reply.IsSuccessStatusCode) using(reply) throw new HttpRequestException(await reply.Content.ReadAsStringAsync());
+   return reply;
+  }
+  internal int Play(string folder){ return Process.Start(new ProcessStartInfo(Path.Combine(folder,Str(Manifest,"exe")),"-n "+nickname){WorkingDirectory=folder,UseShellExecute=false}).Id; }
+  private static string Hash(string path){ using(var sha=SHA256.Create()) using(var file=File.OpenRead(path)) return BitConverter.ToString(sha.ComputeHash(file)).Replace("-","").ToLowerInvariant(); }
+  private static void MoveOver(string temp,string path){ if(File.Exists(path)) File.Replace(temp,path,null); else File.Move(temp,path); }
+  internal static Dictionary<string,object> Obj(object value){ return (Dictionary<string,object>)value; }
+  internal static string Str(Dictionary<string,object> dictionary,string key){ return Convert.ToString(dictionary[key]); }
+  internal static IEnumerable<object> List(object value){ return (IEnumerable<object>)value; }
+  internal static void AtomicText(string path,string text){ var temp=path+".tmp"; File.WriteAllText(temp,text); MoveOver(temp,path); }
+  public void Dispose(){ http.Dispose(); Cancel.Dispose(); }
  }
 }
