@@ -116,20 +116,16 @@ namespace Solletro.Checkpoint {
   private readonly HttpClient http = new HttpClient();
   private Uri server; private string token, nickname;
   internal async Task Login(string invite,string nickname){
-   // Requests use absolute addresses, so the window's one client follows a changed RKO_TEST_SERVER.
    var address=Environment.GetEnvironmentVariable("RKO_TEST_SERVER"); if(String.IsNullOrEmpty(address)) throw new InvalidOperationException("RKO_TEST_SERVER is required");
-   server=new Uri(address.EndsWith("/")?address:address+"/");
-   using(var reply=await Send(HttpMethod.Post,"login",Json.Serialize(new {invite,nickname}))) token=Str(Obj(Json.DeserializeObject(await reply.Content.ReadAsStringAsync())),"token");
-   this.nickname=nickname;
+   server=new Uri(address); token=Str(await Ask(HttpMethod.Post,"login",Json.Serialize(new {invite,nickname})),"token"); this.nickname=nickname;
   }
-  internal async Task GetManifest(string channel){ using(var reply=await Send(HttpMethod.Get,"manifest?channel="+Uri.EscapeDataString(channel),null)) Manifest=Obj(Json.DeserializeObject(await reply.Content.ReadAsStringAsync())); }
+  internal async Task GetManifest(string channel){ Manifest=await Ask(HttpMethod.Get,"manifest?channel="+Uri.EscapeDataString(channel),null); }
   internal async Task Install(string folder,bool full){
-   Directory.CreateDirectory(folder);
    var release=Obj(Manifest["release"]); var items=List(Manifest["packs"]).Select(Obj).Concat(new[]{release}).ToList();
-   long total=Math.Max(1,items.Sum(i=>Convert.ToInt64(i["size"]))), done=0;
+   long total=items.Sum(i=>Convert.ToInt64(i["size"])), done=0;
    foreach(var item in items){
     var path=Path.Combine(folder,Str(item,"path")); var size=Convert.ToInt64(item["size"]);
-    // Packs are checked by size unless full; the release is small and differs per channel, so its hash is always compared.
+    // The release differs per channel: its hash is always compared.
     if(!File.Exists(path)||new FileInfo(path).Length!=size||((full||item==release)&&Hash(path)!=Str(item,"sha256"))) await Fetch(item,path);
     done+=size; Progress("Файл "+Str(item,"path"),(int)(done*100/total));
    }
@@ -141,6 +137,8 @@ namespace Solletro.Checkpoint {
    if(Hash(temp)!=Str(item,"sha256")){ File.Delete(temp); throw new InvalidDataException("Контрольная сумма не совпадает: "+Str(item,"path")); }
    MoveOver(temp,path);
   }
+  private async Task<Dictionary<string,object>> Ask(HttpMethod method,string path,string body){ using(var reply=await Send(method,path,body)) return Obj(Json.DeserializeObject(await reply.Content.ReadAsStringAsync())); }
+  // Absolute addresses let the window's one client follow a changed stand.
   private async Task<HttpResponseMessage> Send(HttpMethod method,string path,string body){
    var request=new HttpRequestMessage(method,new Uri(server,path)); if(token!=null) request.Headers.Add("Authorization","Bearer "+token);
    if(body!=null) request.Content=new StringContent(body,Encoding.UTF8,"application/json");
