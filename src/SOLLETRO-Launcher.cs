@@ -146,7 +146,7 @@ namespace Solletro.Checkpoint {
    if(!reply.IsSuccessStatusCode) using(reply) throw new HttpRequestException(await reply.Content.ReadAsStringAsync());
    return reply;
   }
-  internal int Play(string folder){ return Process.Start(new ProcessStartInfo(Path.Combine(folder,Str(Manifest,"exe")),"-n "+nickname){WorkingDirectory=folder,UseShellExecute=false}).Id; }
+  internal int Play(string folder){ return Process.Start(new ProcessStartInfo(Path.GetFullPath(Path.Combine(folder,Str(Manifest,"exe"))),"-n "+nickname){WorkingDirectory=folder,UseShellExecute=false}).Id; }
   private static string Hash(string path){ using(var sha=SHA256.Create()) using(var file=File.OpenRead(path)) return BitConverter.ToString(sha.ComputeHash(file)).Replace("-","").ToLowerInvariant(); }
   private static void MoveOver(string temp,string path){ if(File.Exists(path)) File.Replace(temp,path,null); else File.Move(temp,path); }
   internal static Dictionary<string,object> Obj(object value){ return (Dictionary<string,object>)value; }
