@@ -134,7 +134,7 @@ namespace Solletro.Checkpoint {
   private async Task Fetch(Dictionary<string,object> item,string path){
    Directory.CreateDirectory(Path.GetDirectoryName(path)); var temp=path+".part";
    using(var reply=await Send(HttpMethod.Get,Str(item,"url"),null)) using(var file=File.Create(temp)) await (await reply.Content.ReadAsStreamAsync()).CopyToAsync(file,81920,Cancel.Token);
-   if(Hash(temp)!=Str(item,"sha256")){ File.Delete(temp); throw new InvalidDataException("Контрольная сумма не совпадает: "+Str(item,"path")); }
+   if(Hash(temp)!=Str(item,"sha256")){ File.Delete(temp); throw new InvalidDataException("Неверная контрольная сумма: "+Str(item,"path")); }
    MoveOver(temp,path);
   }
   private async Task<Dictionary<string,object>> Ask(HttpMethod method,string path,string body){ using(var reply=await Send(method,path,body)) return Obj(Json.DeserializeObject(await reply.Content.ReadAsStringAsync())); }
